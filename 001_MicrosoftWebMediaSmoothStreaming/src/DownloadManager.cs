@@ -584,6 +584,7 @@ namespace Microsoft.Web.Media.SmoothStreaming
                         //  Create the HttpWebRequest
                         downloadStateInfo.HttpWebRequest = (HttpWebRequest)WebRequest.Create(new Uri(downloadStateInfo.Url));
                         downloadStateInfo.HttpWebRequest.Method = "GET";
+                        downloadStateInfo.HttpWebRequest.AllowReadStreamBuffering = true;
 
                         //  Set any header key value pairs needed on the request
                         if (downloadStateInfo.HttpRequestHeaders != null)
@@ -780,6 +781,23 @@ namespace Microsoft.Web.Media.SmoothStreaming
 
                     #endregion Clear down downloadsToProcess
 
+                    //  Start download for all downloads that have been sitting on the queue
+                    for (int i = 0; i < downloadsToBeStarted.Count; i++)
+                    {
+                        lock (downloadsInProgress)
+                        {
+                            //  Move from the 'ToProcess' queue to the 'InProgress' queue
+                            downloadsInProgress.Add(downloadsToBeStarted[i]);
+                        }
+
+                        StartDownload(downloadsToBeStarted[i]);
+
+                        if (this.DownloadStateChange != null)
+                        {
+                            DownloadStateChange(this, downloadsToBeStarted[i]);
+                        }
+                    }
+
                     #region Clean down downloadsInProgress
 
                     //  Check for timeouts on downloads currently in progress
@@ -835,23 +853,6 @@ namespace Microsoft.Web.Media.SmoothStreaming
                     }
 
                     #endregion Clean down downloadsInProgress
-
-                    //  Start download for all downloads that have been sitting on the queue
-                    for (int i = 0; i < downloadsToBeStarted.Count; i++)
-                    {
-                        lock (downloadsInProgress)
-                        {
-                            //  Move from the 'ToProcess' queue to the 'InProgress' queue
-                            downloadsInProgress.Add(downloadsToBeStarted[i]);
-                        }
-
-                        StartDownload(downloadsToBeStarted[i]);
-
-                        if (this.DownloadStateChange != null)
-                        {
-                            DownloadStateChange(this, downloadsToBeStarted[i]);
-                        }
-                    }
                 }
                 catch (IOException ioExc)
                 {

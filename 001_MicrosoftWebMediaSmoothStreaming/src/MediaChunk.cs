@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Windows.Media;
 using Microsoft.Web.Media.Diagnostics;
 
 namespace Microsoft.Web.Media.SmoothStreaming

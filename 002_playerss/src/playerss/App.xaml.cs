@@ -35,9 +35,9 @@ namespace playerss {
                 Resources.Remove("ThemeColorTwo");
                 Resources.Add("ThemeColorTwo", ((SolidColorBrush) converter.Convert(c2, null, null, null)).Color);
             }
-            // Setting VideoUrl starts playback, so AutoPlay is assigned after it and only takes
-            // effect on the controller once the item has already been loaded.
-            var root=new MainPage {VideoUrl = t, AutoPlay = a};
+            // Setting VideoUrl starts playback, so AutoPlay is assigned first for the item to play
+            // at once.
+            var root=new MainPage {AutoPlay = a, VideoUrl = t};
             this.RootVisual = root;
         }
 

@@ -15,23 +15,22 @@ namespace Lorbevia.Converters {
             var g = (byte) 0;
             var b = (byte) 0;
             var valueStr = value as string;
-            // Accepts 3, 6 or 8 hex digits with an optional leading '#'. The [0-F] range with
-            // IgnoreCase also lets some non-hex characters through, and Convert.ToByte then throws
-            // on them.
-            var regEx = new Regex("^\\#?([0-F]{3}|[0-F]{6}|[0-F]{8})$", RegexOptions.IgnoreCase);
+            // Accepts 3, 6 or 8 hex digits with an optional leading '#'; in the 3-digit form each
+            // digit stands for itself twice (F means FF).
+            var regEx = new Regex("^\\#?([0-9A-F]{3}|[0-9A-F]{6}|[0-9A-F]{8})$", RegexOptions.IgnoreCase);
             if (!regEx.IsMatch(valueStr)) {
                 r = 0;
                 g = 0;
                 b = 0;
             } else if (valueStr.Length == 3 && !valueStr.StartsWith("#")) {
-                r = System.Convert.ToByte(valueStr.Substring(0, 1), 16);
-                g = System.Convert.ToByte(valueStr.Substring(1, 1), 16);
-                b = System.Convert.ToByte(valueStr.Substring(2, 1), 16);
+                r = System.Convert.ToByte(new string(valueStr[0], 2), 16);
+                g = System.Convert.ToByte(new string(valueStr[1], 2), 16);
+                b = System.Convert.ToByte(new string(valueStr[2], 2), 16);
             }
             else if (valueStr.Length == 4 && valueStr.StartsWith("#")) {
-                r = System.Convert.ToByte(valueStr.Substring(1, 1), 16);
-                g = System.Convert.ToByte(valueStr.Substring(2, 1), 16);
-                b = System.Convert.ToByte(valueStr.Substring(3, 1), 16);
+                r = System.Convert.ToByte(new string(valueStr[1], 2), 16);
+                g = System.Convert.ToByte(new string(valueStr[2], 2), 16);
+                b = System.Convert.ToByte(new string(valueStr[3], 2), 16);
             }
             else if (valueStr.Length == 6 && !valueStr.StartsWith("#")) {
                 r = System.Convert.ToByte(valueStr.Substring(0, 2), 16);
