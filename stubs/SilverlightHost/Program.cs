@@ -30,15 +30,13 @@ namespace SilverlightHost
 
             UserControl page = app.RootVisual as UserControl;
             VideoController controller = page == null ? null : (VideoController)((FrameworkElement)page.Content).DataContext;
-            if (controller == null)
+            if (controller != null)
             {
-                return;
+                Console.WriteLine("Item: {0}", controller.CurrentItem == null ? "(none)" : controller.CurrentItem.GetType().FullName + " " + controller.CurrentItem.Source);
+                Console.WriteLine("AutoPlay: {0}", controller.AutoPlay);
+                Console.WriteLine("Playing: {0}, Position: {1}", controller.VideoAdapter.IsPlaying, controller.Position);
             }
-
-            Console.WriteLine("Item: {0}", controller.CurrentItem == null ? "(none)" : controller.CurrentItem.GetType().FullName + " " + controller.CurrentItem.Source);
-            Console.WriteLine("AutoPlay: {0}", controller.AutoPlay);
-            Console.WriteLine("Playing: {0}, Position: {1}", controller.VideoAdapter.IsPlaying, controller.Position);
-            if (controller.CurrentItem != null)
+            if (controller != null && controller.CurrentItem != null)
             {
                 Console.WriteLine("Playback reached the end at 00:00:30");
                 controller.VideoAdapter.ReportMediaEnded(TimeSpan.FromSeconds(30));
