@@ -117,6 +117,20 @@ namespace Tests
         }
 
         [Fact]
+        public void EachRunsDataOffsetCountsFromTheMoof()
+        {
+            byte[] data = Fragment(offset => Box("traf",
+                Box("tfhd", U32(0x18), U32(1), U32(1000), U32(10)),
+                Box("trun", U32(0x1), U32(1), U32(offset + 10)),
+                Box("trun", U32(0x1), U32(1), U32(offset))), 20);
+            FragmentInfo[] fragmentInfo;
+            MediaChunk chunk = Parsed(data, out fragmentInfo);
+
+            AssertFrame(chunk, 10000000, (uint)data.Length - 10, 10);
+            AssertFrame(chunk, 10001000, (uint)data.Length - 20, 10);
+        }
+
+        [Fact]
         public void DataThatIsNotAFragmentEndsInError()
         {
             byte[][] notFragments =

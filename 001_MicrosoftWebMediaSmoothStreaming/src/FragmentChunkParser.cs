@@ -145,6 +145,7 @@ namespace Microsoft.Web.Media.SmoothStreaming
             uint defaultSampleDuration = 0;
             uint defaultSampleSize = 0;
             bool foundTrun = false;
+            ulong? nextDataOffset = null;
 
             foreach (Box box in Boxes(traf.Payload, traf.End))
             {
@@ -175,11 +176,9 @@ namespace Microsoft.Web.Media.SmoothStreaming
                     foundTrun = true;
                     uint flags = (uint)Read(ref position, 4, box.End) & 0xFFFFFF;
                     ulong sampleCount = Read(ref position, 4, box.End);
-                    ulong dataOffset = baseDataOffset;
-                    if ((flags & 0x1) != 0)
-                    {
-                        dataOffset += (ulong)(int)Read(ref position, 4, box.End);
-                    }
+                    // A data offset counts from the base; a run without one continues where the
+                    // previous run's data ends.
+                    ulong dataOffset = (flags & 0x1) != 0 ? baseDataOffset + (ulong)(int)Read(ref position, 4, box.End) : nextDataOffset ?? baseDataOffset;
                     if ((flags & 0x4) != 0)
                     {
                         position += 4;
@@ -197,8 +196,7 @@ namespace Microsoft.Web.Media.SmoothStreaming
                         sampleDurations += sampleDuration;
                         dataOffset += sampleSize;
                     }
-                    // A next trun without a data offset continues where this one's data ends.
-                    baseDataOffset = dataOffset;
+                    nextDataOffset = dataOffset;
                 }
                 else if (box.Type == "uuid" && IsUuid(box, tfxdUuid))
                 {
