@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -100,6 +101,17 @@ namespace Tests
         }
 
         [Fact]
+        public void MalformedUrlEndsInErrorAndLaterDownloadsStillRun()
+        {
+            DownloadStateInfo malformed = downloadManager.ScheduleDownload("not a url", null);
+            WaitFor(DownloadStage.Error);
+            Assert.Equal(DownloadStage.Error, malformed.DownloadStage);
+
+            downloadManager.ScheduleDownload(url + "file", null);
+            WaitFor(DownloadStage.Complete);
+        }
+
+        [Fact]
         public void SlowAnswerTimesOutAtEachInterval()
         {
             downloadManager.ScheduleDownload(url + "slow", new[] { TimeSpan.FromMilliseconds(300), TimeSpan.FromMilliseconds(600) });
@@ -119,6 +131,71 @@ namespace Tests
             WaitFor(DownloadStage.Cancel);
             Thread.Sleep(1700);
             Assert.Equal(DownloadStage.Cancel, info.DownloadStage);
+        }
+
+        [Fact]
+        public void ShutdownLetsTheWorkerEndItsPassFirst()
+        {
+            WorkerHold hold = new WorkerHold();
+            bool useGlobalLock = Trace.UseGlobalLock;
+            Trace.UseGlobalLock = false;
+            Trace.Listeners.Add(hold);
+            try
+            {
+                hold.Armed = true;
+                downloadManager.ScheduleDownload(url + "file", null);
+                Assert.True(hold.Holding.Wait(10000), "the worker did not come round to wait");
+
+                downloadManager.Shutdown();
+            }
+            finally
+            {
+                Trace.Listeners.Remove(hold);
+                Trace.UseGlobalLock = useGlobalLock;
+            }
+            Assert.Equal(new[] { "WorkerThread: exit", "Shutdown: exit" }, hold.Exits);
+        }
+
+        // Once armed, holds the worker on its next "Waiting" trace line, between its loop check and its
+        // wait, until Shutdown has ended or a second has passed; records which of the two ended first.
+        private sealed class WorkerHold : TraceListener
+        {
+            public readonly ManualResetEventSlim Holding = new ManualResetEventSlim();
+            public readonly List<string> Exits = new List<string>();
+            public volatile bool Armed;
+            private readonly ManualResetEventSlim shutdownEnded = new ManualResetEventSlim();
+
+            public override bool IsThreadSafe
+            {
+                get { return true; }
+            }
+
+            public override void Write(string message)
+            {
+            }
+
+            public override void WriteLine(string message)
+            {
+                foreach (string exit in new[] { "WorkerThread: exit", "Shutdown: exit" })
+                {
+                    if (message.EndsWith("DownloadManager." + exit))
+                    {
+                        lock (Exits)
+                        {
+                            Exits.Add(exit);
+                        }
+                        if (exit == "Shutdown: exit")
+                        {
+                            shutdownEnded.Set();
+                        }
+                    }
+                }
+                if (Armed && message.Contains("DownloadManager.WorkerThread: Waiting") && !Holding.IsSet)
+                {
+                    Holding.Set();
+                    shutdownEnded.Wait(1000);
+                }
+            }
         }
     }
 }

@@ -218,6 +218,13 @@ namespace Microsoft.Web.Media.SmoothStreaming
             if (workerThreadWakeUpEvent != null)
             {
                 workerThreadWakeUpEvent.Set();
+
+                //  Let the worker finish its pass before its wake up event goes away
+                if (workerThread != Thread.CurrentThread)
+                {
+                    workerThread.Join();
+                }
+
                 workerThreadWakeUpEvent.Close();
                 workerThreadWakeUpEvent = null;
             }
@@ -370,6 +377,8 @@ namespace Microsoft.Web.Media.SmoothStreaming
                               TraceLevel.Error,
                               "Caught exception {0} trying to read response data", errorMessage);
 
+                downloadStateInfo.ResponseStream.Close();
+                downloadStateInfo.HttpWebResponse.Close();
                 downloadStateInfo.DownloadStage = DownloadStage.Error;
                 downloadStateInfo.DownloadManager.ReportDownloadStateChange(downloadStateInfo);
             }
@@ -465,6 +474,7 @@ namespace Microsoft.Web.Media.SmoothStreaming
                               TraceLevel.Error,
                               "Error in http response: {0} - {1}", downloadStateInfo.HttpWebResponse.StatusCode, downloadStateInfo.HttpWebResponse.StatusDescription);
 
+                    downloadStateInfo.HttpWebResponse.Close();
                     downloadStateInfo.DownloadStage = DownloadStage.Error;
                     downloadStateInfo.DownloadManager.ReportDownloadStateChange(downloadStateInfo);
                 }
@@ -661,6 +671,10 @@ namespace Microsoft.Web.Media.SmoothStreaming
                 catch (InvalidOperationException invOpExc)
                 {
                     errorMessage = invOpExc.Message;
+                }
+                catch (UriFormatException uriExc)
+                {
+                    errorMessage = uriExc.Message;
                 }
 
                 if (!string.IsNullOrEmpty(errorMessage))
@@ -894,6 +908,8 @@ namespace Microsoft.Web.Media.SmoothStreaming
                                   TraceArea.DownloadManager,
                                   TraceLevel.Error,
                                   "Caught exception in download manager: {0}", errorMessage);
+
+                    errorMessage = null;
                 }
             }     // end while
 
