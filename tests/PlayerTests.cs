@@ -106,6 +106,7 @@ namespace Tests
                 Console.SetError(standardError);
             }
             Assert.StartsWith("throw new Error(\"Unhandled Error in Silverlight Application Invalid URI", page.ToString());
+            Assert.Single(page.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries));
         }
 
         [Fact]

@@ -58,9 +58,9 @@ namespace playerss {
         private void ReportErrorToDOM(ApplicationUnhandledExceptionEventArgs e) {
             try {
                 var errorMsg = e.ExceptionObject.Message+e.ExceptionObject.StackTrace;
-                // Double quotes and CRLF line breaks would break the JavaScript string literal
+                // Double quotes and CRLF or LF line breaks would break the JavaScript string literal
                 // built below, so they are escaped or replaced.
-                errorMsg=errorMsg.Replace('"', '\'').Replace("\r\n", "\\n");
+                errorMsg=errorMsg.Replace('"', '\'').Replace("\r\n", "\\n").Replace("\n", "\\n");
                 // Any failure while reporting is swallowed so that reporting cannot raise a second
                 // unhandled error.
                 HtmlPage.Window.Eval("throw new Error(\"Unhandled Error in Silverlight Application "+errorMsg+"\");");
