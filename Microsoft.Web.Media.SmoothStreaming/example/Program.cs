@@ -1,6 +1,6 @@
 // The library's example: one pass of the caller's part. Downloads each fragment URL, parses it,
 // prints its frames, and prints the bitrate the heuristics suggest for the next chunk.
-//   dotnet run --project 001_MicrosoftWebMediaSmoothStreaming/example -- 300000,1000000 http://127.0.0.1:8000/frag1 ...
+//   dotnet run --project Microsoft.Web.Media.SmoothStreaming/example -- 300000,1000000 http://127.0.0.1:8000/frag1 ...
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
