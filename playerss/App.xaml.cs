@@ -20,25 +20,24 @@ namespace playerss {
         /// </summary>
         private void Application_Startup(object sender, StartupEventArgs e) {
             var converter=new String2Color();
-            var t = e.InitParams.ContainsKey("videoUrl") ? e.InitParams["videoUrl"] : string.Empty;
-            var a = e.InitParams.ContainsKey("autoPlay") ? e.InitParams["autoPlay"] : string.Empty;
-            var c1 = e.InitParams.ContainsKey("themeColorOne") ? e.InitParams["themeColorOne"] : string.Empty;
-            var c2 = e.InitParams.ContainsKey("themeColorTwo") ? e.InitParams["themeColorTwo"] : string.Empty;
-            if(c1!=string.Empty) {
+            var videoUrl = e.InitParams.ContainsKey("videoUrl") ? e.InitParams["videoUrl"] : string.Empty;
+            var autoPlay = e.InitParams.ContainsKey("autoPlay") ? e.InitParams["autoPlay"] : string.Empty;
+            var themeColorOne = e.InitParams.ContainsKey("themeColorOne") ? e.InitParams["themeColorOne"] : string.Empty;
+            var themeColorTwo = e.InitParams.ContainsKey("themeColorTwo") ? e.InitParams["themeColorTwo"] : string.Empty;
+            if(themeColorOne!=string.Empty) {
                 // Resources.Add throws on a duplicate key, so the existing entry is removed first.
                 Resources.Remove("ThemeColorOne");
                 // The resource stores a Color rather than the brush, so only the Color is taken
                 // out of the returned brush.
-                Resources.Add("ThemeColorOne", ((SolidColorBrush) converter.Convert(c1, null, null, null)).Color);
+                Resources.Add("ThemeColorOne", ((SolidColorBrush) converter.Convert(themeColorOne, null, null, null)).Color);
             }
-            if(c2!=string.Empty) {
+            if(themeColorTwo!=string.Empty) {
                 Resources.Remove("ThemeColorTwo");
-                Resources.Add("ThemeColorTwo", ((SolidColorBrush) converter.Convert(c2, null, null, null)).Color);
+                Resources.Add("ThemeColorTwo", ((SolidColorBrush) converter.Convert(themeColorTwo, null, null, null)).Color);
             }
             // Setting VideoUrl starts playback, so AutoPlay is assigned first for the item to play
             // at once.
-            var root=new MainPage {AutoPlay = a, VideoUrl = t};
-            this.RootVisual = root;
+            this.RootVisual = new MainPage {AutoPlay = autoPlay, VideoUrl = videoUrl};
         }
 
         private void Application_Exit(object sender, EventArgs e) {}

@@ -50,8 +50,7 @@ namespace Lorbevia.Converters {
                 b = System.Convert.ToByte(valueStr.Substring(7, 2), 16);
             }
             // Alpha is always 255, so any alpha in the input is never applied.
-            var color=new SolidColorBrush(Color.FromArgb(255, r, g, b));
-            return color;
+            return new SolidColorBrush(Color.FromArgb(255, r, g, b));
         }
 
         /// <summary>
