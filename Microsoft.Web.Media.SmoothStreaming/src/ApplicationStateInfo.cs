@@ -129,7 +129,7 @@ namespace Microsoft.Web.Media.SmoothStreaming
 
             // Seconds to 100 ns units, e.g. 2.5 s becomes 25,000,000. Anything below one unit is
             // truncated.
-            PlaybackPosition = (ulong)(mediaElement.Position.TotalSeconds * 10000000);
+            PlaybackPosition = (ulong)(mediaElement.Position.TotalSeconds * TimeSpan.TicksPerSecond);
 
             DisplayHeight = mediaElement.ActualHeight;
             DisplayWidth = mediaElement.ActualWidth;

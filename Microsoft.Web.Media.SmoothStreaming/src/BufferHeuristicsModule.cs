@@ -40,7 +40,7 @@ namespace Microsoft.Web.Media.SmoothStreaming
         {
             // Zero is the result when bitrateSelection is null, meaning no preference. An empty,
             // non-null array is not guarded against and would fail on the index.
-            ulong selectedBitrate = (ulong)0;
+            ulong selectedBitrate = 0;
             bool useOnDemand = true;
             uint stableBufferSizeMilliseconds = 0;
             uint upgradeBufferSizeMilliseconds = 0;
